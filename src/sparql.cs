@@ -267,18 +267,20 @@ namespace melinked_data
                                 break;
                         }
 
-                        System.IO.Stream responseStream = ((HttpWebResponse)unggw.GetResponse()).GetResponseStream();
-                        System.IO.StreamReader readStream = new System.IO.StreamReader(responseStream);
-                        string localS = readStream.ReadToEnd();
-                            readStream.Close();
-                            responseStream.Close();
+                        using (HttpWebResponse response = (HttpWebResponse)unggw.GetResponse())
+                        using (System.IO.Stream responseStream = response.GetResponseStream())
+                        using (System.IO.StreamReader readStream = new System.IO.StreamReader(responseStream))
+                        {
+                            string localS = readStream.ReadToEnd();
                             sRetAlt = localS;
                             hasAlt = true;
+                        }
                     }
-                    catch
+                    catch (Exception exalt)
                     {
                         // Clearing all fields makes a failed fallback look the same as no result
-                        // at all to the caller.
+                        // at all to the caller; LastError tells why.
+                        this.LastError = exalt.ToString();
                         sRet = "";
                         sRetAlt = "";
                         hasAlt = false;
@@ -286,7 +288,7 @@ namespace melinked_data
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 try
                 {
@@ -304,17 +306,19 @@ namespace melinked_data
                             break;
                     }
 
-                    System.IO.Stream responseStream = ((HttpWebResponse)unggw.GetResponse()).GetResponseStream();
-                    System.IO.StreamReader readStream = new System.IO.StreamReader(responseStream);
-                    string localS = readStream.ReadToEnd();
-
-                        readStream.Close();
-                        responseStream.Close();
+                    using (HttpWebResponse response = (HttpWebResponse)unggw.GetResponse())
+                    using (System.IO.Stream responseStream = response.GetResponseStream())
+                    using (System.IO.StreamReader readStream = new System.IO.StreamReader(responseStream))
+                    {
+                        string localS = readStream.ReadToEnd();
                         sRetAlt = localS;
                         hasAlt = true;
+                    }
                 }
                 catch
                 {
+                    // The first exception is recorded, not the one from the fallback.
+                    this.LastError = ex.ToString();
                     sRet = "";
                     sRetAlt = "";
                     hasAlt = false;
