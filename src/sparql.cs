@@ -197,9 +197,9 @@ namespace melinked_data
                     }
                                        
                 }
-                catch (Exception exung)
+                catch (Exception ex)
                 {
-                    this.LastError = exung.ToString();
+                    this.LastError = ex.ToString();
                 }
             }
             return new Tuple<string, bool, string, sparql.RESULT_FORMATS>(sRet, hasAlt, sRetAlt, altF);
@@ -252,22 +252,22 @@ namespace melinked_data
                     {
                         // Appending "?query=" assumes the endpoint URI has no query string of its
                         // own, or the result would hold two "?".
-                        System.Net.HttpWebRequest unggw = (HttpWebRequest)HttpWebRequest.Create(endpoint.Uri.OriginalString + "?query=" + Uri.EscapeDataString(query));
+                        System.Net.HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(endpoint.Uri.OriginalString + "?query=" + Uri.EscapeDataString(query));
                         switch (f)
                         {
                             case RESULT_FORMATS.xml:
-                                unggw.Accept = "application/sparql-results+xml";
+                                request.Accept = "application/sparql-results+xml";
                                 altF = RESULT_FORMATS.xml;
                                 break;
                             // Everything but xml asks for JSON, so csv and rdfxml callers must
                             // check Item4 before parsing Item3.
                             default:
                                 altF = RESULT_FORMATS.json;
-                                unggw.Accept = "application/sparql-results+json";
+                                request.Accept = "application/sparql-results+json";
                                 break;
                         }
 
-                        using (HttpWebResponse response = (HttpWebResponse)unggw.GetResponse())
+                        using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                         using (System.IO.Stream responseStream = response.GetResponseStream())
                         using (System.IO.StreamReader readStream = new System.IO.StreamReader(responseStream))
                         {
@@ -293,20 +293,20 @@ namespace melinked_data
                 try
                 {
                     // Reached when QueryWithResultSet or a writer threw.
-                    System.Net.HttpWebRequest unggw = (HttpWebRequest)HttpWebRequest.Create(endpoint.Uri.OriginalString+"?query="+Uri.EscapeDataString(query));
+                    System.Net.HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(endpoint.Uri.OriginalString+"?query="+Uri.EscapeDataString(query));
                     switch (f)
                     {
                         case RESULT_FORMATS.xml:
-                            unggw.Accept = "application/sparql-results+xml";
+                            request.Accept = "application/sparql-results+xml";
                             altF = RESULT_FORMATS.xml;
                             break;
                         default:
                             altF = RESULT_FORMATS.json;
-                            unggw.Accept = "application/sparql-results+json";
+                            request.Accept = "application/sparql-results+json";
                             break;
                     }
 
-                    using (HttpWebResponse response = (HttpWebResponse)unggw.GetResponse())
+                    using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     using (System.IO.Stream responseStream = response.GetResponseStream())
                     using (System.IO.StreamReader readStream = new System.IO.StreamReader(responseStream))
                     {
