@@ -271,8 +271,7 @@ namespace melinked_data
                         using (System.IO.Stream responseStream = response.GetResponseStream())
                         using (System.IO.StreamReader readStream = new System.IO.StreamReader(responseStream))
                         {
-                            string localS = readStream.ReadToEnd();
-                            sRetAlt = localS;
+                            sRetAlt = readStream.ReadToEnd();
                             hasAlt = true;
                         }
                     }
@@ -310,8 +309,7 @@ namespace melinked_data
                     using (System.IO.Stream responseStream = response.GetResponseStream())
                     using (System.IO.StreamReader readStream = new System.IO.StreamReader(responseStream))
                     {
-                        string localS = readStream.ReadToEnd();
-                        sRetAlt = localS;
+                        sRetAlt = readStream.ReadToEnd();
                         hasAlt = true;
                     }
                 }
