@@ -155,7 +155,7 @@ namespace melinked_data
         /// Returns an empty string when the file was never loaded or the format has no writer here.
         /// The alternate fields are never set on this path.
         /// </summary>
-        private Tuple< string, bool, string, sparql.RESULT_FORMATS> ResolveLocalFile(string uri, string query, RESULT_FORMATS f, string _localtmp)
+        private Tuple< string, bool, string, sparql.RESULT_FORMATS> ResolveLocalFile(string sfilename, string query, RESULT_FORMATS f, string _localtmp)
         {
             string sRet = "";
             string sRetAlt = "";
@@ -163,13 +163,13 @@ namespace melinked_data
             sparql.RESULT_FORMATS altF = sparql.RESULT_FORMATS.none;
             
 
-            if (_pLoadedTripleStores.ContainsKey(uri))
+            if (_pLoadedTripleStores.ContainsKey(sfilename))
             {
                 try
                 {
                     // The cast assumes a SELECT or ASK query; a CONSTRUCT returns a graph, the
                     // cast throws and is caught below.
-                    VDS.RDF.Query.SparqlResultSet _ret = (SparqlResultSet)((IGraph)_pLoadedTripleStores[uri]).ExecuteQuery(query);
+                    VDS.RDF.Query.SparqlResultSet _ret = (SparqlResultSet)((IGraph)_pLoadedTripleStores[sfilename]).ExecuteQuery(query);
                     // turtle, ntriple and none fall through with sRet left empty.
                     switch (f)
                     {
